@@ -34,8 +34,8 @@ static long mp3_length(const char *path)
     long rate = 0;
     int channels, encoding;
     off_t samples = 0;
-    if (handle) mpg123_param(handle, MPG123_ADD_FLAGS, MPG123_QUIET, 0);
-    if (handle && mpg123_open(handle, path) == MPG123_OK && mpg123_scan(handle) == MPG123_OK &&
+    if (handle && mpg123_param(handle, MPG123_ADD_FLAGS, MPG123_QUIET, 0) == MPG123_OK &&
+        mpg123_open(handle, path) == MPG123_OK && mpg123_scan(handle) == MPG123_OK &&
         mpg123_getformat(handle, &rate, &channels, &encoding) == MPG123_OK)
         samples = mpg123_length(handle);
     mpg123_delete(handle);
