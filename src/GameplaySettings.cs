@@ -8,7 +8,6 @@
 using System;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using TMPro;
 using UnityEngine;
 
 namespace RearAlert;

@@ -8,8 +8,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using ForgeCore;
-using UnityEngine;
 
 namespace RearAlert;
 
