@@ -56,13 +56,11 @@ internal static class GameplaySettings
             // submenu or a null list.
             __state = -1;
             if (subMenuId != CellMenu.eSettingsSubMenuId.Gameplay || settingsData == null) return;
-            var toggle = Field(EnabledId, eSettingInputType.Toggle, EnabledTitle);
-            var slider = Field(VolumeId, eSettingInputType.Slider, VolumeTitle);
             // The count before adding marks where the custom entries begin: a list of 9 entries
             // gives __state 9, and the two rows land at indexes 9 and 10.
             __state = settingsData.Count;
-            settingsData.Add(toggle);
-            settingsData.Add(slider);
+            settingsData.Add(Field(EnabledId, eSettingInputType.Toggle, EnabledTitle));
+            settingsData.Add(Field(VolumeId, eSettingInputType.Slider, VolumeTitle));
         }
 
         private static void Postfix(Il2CppSystem.Collections.Generic.List<CellMenu.iSettingsFieldData> settingsData, int __state)
